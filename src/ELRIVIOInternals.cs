@@ -14,6 +14,7 @@ class ELRIVIOInternals : MonoBehaviour
 
     public string gameName = string.Empty;
 
+    public string loginMessage = string.Empty;
     public string loginMessageHtml = string.Empty;
 
     public string dataUrl = string.Empty;
@@ -597,12 +598,14 @@ class ELRIVIOInternals : MonoBehaviour
             lessonActionId = null;
         }
 
+        loginMessage = loginMessageFromServer.ToString();
         loginMessageHtml = loginMessageHtmlFromServer.ToString();
         subscriptionExists = System.Convert.ToBoolean(subscriptionExistsFromServer.ToString());
         subscriptionExpired = System.Convert.ToBoolean(subscriptionExpiredFromServer.ToString());
         subscriptionExpiredMessage = subscriptionExpiredMessageFromServer.ToString();
         teacherCreatubblesLinked = System.Convert.ToBoolean(teacherCreatubblesLinkedFromServer.ToString());
 
+        DebugLog("ELRIVIOInternals GetAuthInfo loginMessage: " + loginMessage);
         DebugLog("ELRIVIOInternals GetAuthInfo loginMessageHtml: " + loginMessageHtml);
         DebugLog("ELRIVIOInternals GetAuthInfo subscriptionExists: " + subscriptionExists);
         DebugLog("ELRIVIOInternals GetAuthInfo subscriptionExpired: " + subscriptionExpired);

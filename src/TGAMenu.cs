@@ -31,37 +31,37 @@ public class TGAMenu : MonoBehaviour
         TGAStudentIDInput.onValidateInput += ValidateIdInput;
         // Every login status change refreshes the fields, buttons and status text through
         // CheckTGAStatus.
-        TGA.OnLoginStatusChanged += OnTGALoginStatusChanged;
+        ELRIVIO.OnLoginStatusChanged += OnTGALoginStatusChanged;
     }
 
     public void CheckTGAStatus()
     {
-        TGAClassIDInput.text = TGA.GetClassId().ToUpper();
+        TGAClassIDInput.text = ELRIVIO.GetClassId().ToUpper();
 
-        TGAStudentIDInput.text = TGA.GetStudentId().ToUpper();
+        TGAStudentIDInput.text = ELRIVIO.GetStudentId().ToUpper();
 
         if (isInMainMenu)
         {
             TGAIdsPanel.SetActive(true);
 
             // ID fields are locked while logged in, so the shown IDs match the active session.
-            TGAClassIDInput.interactable = !TGA.IsUserLoggedIn();
-            TGAStudentIDInput.interactable = !TGA.IsUserLoggedIn();
-            logoutButton.interactable = TGA.IsUserLoggedIn();
-            loginButton.interactable = !TGA.IsUserLoggedIn();
+            TGAClassIDInput.interactable = !ELRIVIO.IsUserLoggedIn();
+            TGAStudentIDInput.interactable = !ELRIVIO.IsUserLoggedIn();
+            logoutButton.interactable = ELRIVIO.IsUserLoggedIn();
+            loginButton.interactable = !ELRIVIO.IsUserLoggedIn();
 
             // When logged in externally, both buttons are hidden, so this menu cannot log in or
             // out.
-            loginButton.gameObject.SetActive(!TGA.LoggedInExternally());
-            logoutButton.gameObject.SetActive(!TGA.LoggedInExternally());
+            loginButton.gameObject.SetActive(!ELRIVIO.LoggedInExternally());
+            logoutButton.gameObject.SetActive(!ELRIVIO.LoggedInExternally());
         }
         else
         {
             TGAIdsPanel.SetActive(false);
         }
 
-        TGAStatusText.text = TGA.IsUserLoggedIn() ? "Logged In" : "Not Logged In";
-        TGAStatusText.color = TGA.IsUserLoggedIn() ? goodStatusTextColor : neutralStatusTextColor;
+        TGAStatusText.text = ELRIVIO.IsUserLoggedIn() ? "Logged In" : "Not Logged In";
+        TGAStatusText.color = ELRIVIO.IsUserLoggedIn() ? goodStatusTextColor : neutralStatusTextColor;
     }
 
     /// <summary>
@@ -87,7 +87,7 @@ public class TGAMenu : MonoBehaviour
 
     IEnumerator LoginToTGA()
     {
-        TGA.TGAAuth tgaAuth = new TGA.TGAAuth(this, TGA.TGAAuth.AuthUser(TGAClassIDInput.text, TGAStudentIDInput.text));
+        ELRIVIO.ELRIVIOAuth tgaAuth = new ELRIVIO.ELRIVIOAuth(this, ELRIVIO.ELRIVIOAuth.AuthUser(TGAClassIDInput.text, TGAStudentIDInput.text));
         yield return tgaAuth.coroutine;
 
         // Cleared only after the auth coroutine finishes, so Login ignores repeated presses during
@@ -97,7 +97,7 @@ public class TGAMenu : MonoBehaviour
 
     public void Logout()
     {
-        TGA.Logout();
+        ELRIVIO.Logout();
     }
 
     public void CancelAndClose()
@@ -114,7 +114,7 @@ public class TGAMenu : MonoBehaviour
     {
         // The static login event would otherwise keep calling into this destroyed menu and its UI
         // references.
-        TGA.OnLoginStatusChanged -= OnTGALoginStatusChanged;
+        ELRIVIO.OnLoginStatusChanged -= OnTGALoginStatusChanged;
 
         TGAClassIDInput.onValidateInput -= ValidateIdInput;
         TGAStudentIDInput.onValidateInput -= ValidateIdInput;
