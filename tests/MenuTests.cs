@@ -28,6 +28,7 @@ public class MenuTests
             Assert.Equal(Color.green, menu.TGAStatusText.color);
             Assert.Equal("DEMOCLASS", menu.TGAClassIDInput.text);
             Assert.Equal("ANNA", menu.TGAStudentIDInput.text);
+            Assert.Equal("DEMOCLASS", ELRIVIO.GetClassId());
             Assert.False(menu.TGAClassIDInput.interactable || menu.TGAStudentIDInput.interactable || menu.loginButton.interactable);
             Assert.True(menu.logoutButton.interactable);
 
