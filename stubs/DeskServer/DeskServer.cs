@@ -38,6 +38,7 @@ public class DeskServer : IDisposable
     public readonly List<Dictionary<string, string>> Events = new List<Dictionary<string, string>>();
     public readonly List<Dictionary<string, string>> Uploads = new List<Dictionary<string, string>>();
     public readonly HashSet<string> Tokens = new HashSet<string>();
+    public readonly List<string> Requests = new List<string>();
     readonly Dictionary<string, Student> students = new Dictionary<string, Student>(StringComparer.OrdinalIgnoreCase);
     readonly string apiKey;
     readonly HttpListener listener = new HttpListener();
@@ -115,6 +116,7 @@ public class DeskServer : IDisposable
         string answer;
         lock (students)
         {
+            Requests.Add(context.Request.Url.AbsolutePath);
             answer = Answer(context.Request.Url.AbsolutePath, fields, ref status);
         }
         Console.WriteLine(context.Request.HttpMethod + " " + context.Request.Url.AbsolutePath + " classid=" + fields["classid"]
