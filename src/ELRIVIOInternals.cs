@@ -820,18 +820,19 @@ class ELRIVIOInternals : MonoBehaviour
         if (www.error == null || www.error.Length == 0)
         {
             DebugLog("Upload cloud save request success: " + www.text);
+            cloudSaveFormat = format;
+            cloudSaveData = data;
             if (afterUpload != null)
             {
-                afterUpload(false);
+                afterUpload(true);
             }
         }
         else
         {
             DebugLog("Upload cloud save request error: " + www.error);
-            cloudSaveData = data;
             if (afterUpload != null)
             {
-                afterUpload(true);
+                afterUpload(false);
             }
         }
     }

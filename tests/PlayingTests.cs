@@ -94,10 +94,15 @@ public class PlayingTests
             scene.Login("democlass", "anna");
             scene.Internals.UploadCloudSave("binary-v1", save, result => afterUpload = result);
             scene.Frames(1);
-            Assert.False(afterUpload);
+            Assert.True(afterUpload);
+            Assert.Equal(save, scene.Internals.GetCloudSave());
             Assert.Equal(Convert.ToBase64String(save), scene.Server.StudentOf("democlass", "anna").SaveData);
 
             ELRIVIO.Logout();
+            scene.Internals.UploadCloudSave("binary-v2", new byte[] { 9 }, result => afterUpload = result);
+            scene.Frames(1);
+            Assert.False(afterUpload);
+            Assert.Equal(save, scene.Internals.GetCloudSave());
             scene.Login("democlass", "anna");
             Assert.Equal(save, scene.Internals.GetCloudSave());
             Assert.Equal("binary-v1", scene.Internals.GetCloudSaveFormat());
