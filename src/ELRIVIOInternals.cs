@@ -312,14 +312,14 @@ class ELRIVIOInternals : MonoBehaviour
 
         string baseUrl;
         keyValues.TryGetValue("tg_base_url", out baseUrl);
-        if (baseUrl != null)
+        if (baseUrl != null && IsSameHost(baseUrl, validateUrl))
         {
             SetBaseUrl(baseUrl);
         }
 
         string baseUrlAnon;
         keyValues.TryGetValue("tg_base_url_anon", out baseUrlAnon);
-        if (baseUrlAnon != null)
+        if (baseUrlAnon != null && IsSameHost(baseUrlAnon, anonDataUrl))
         {
             SetBaseUrlAnon(baseUrlAnon);
         }
@@ -777,6 +777,16 @@ class ELRIVIOInternals : MonoBehaviour
         validateUrl = baseUrl + "/api/validate";
         creatubblesTokenUrl = baseUrl + "/api/get_student_creatubbles_token";
         cloudSaveUrl = baseUrl + "/api/upload_cloud_save";
+    }
+
+    // A link may move the requests only within the host the game set, so the API key and ids stay with it.
+    bool IsSameHost(string url, string configuredUrl)
+    {
+        System.Uri uri;
+        System.Uri configuredUri;
+        return System.Uri.TryCreate(url, System.UriKind.Absolute, out uri)
+            && System.Uri.TryCreate(configuredUrl, System.UriKind.Absolute, out configuredUri)
+            && uri.Host == configuredUri.Host;
     }
 
     public void SetBaseUrlAnon(string baseUrlAnon)

@@ -62,6 +62,11 @@ public class ExternalLoginTests : IDisposable
             Scene.SetUri("elrivio://?command=logout");
             scene.Resume();
             Assert.False(ELRIVIO.IsUserLoggedIn());
+
+            Scene.SetUri("elrivio://?classid=democlass&studentid=ben&tg_base_url=http%3A%2F%2Fdesk.invalid&tg_base_url_anon=http%3A%2F%2Fdesk.invalid");
+            scene.Resume();
+            Assert.True(ELRIVIO.LoggedInExternally());
+            Assert.Equal(scene.Server.Url + "/anon/api/track?", scene.Internals.anonDataUrl);
         }
     }
 
