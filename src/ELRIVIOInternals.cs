@@ -23,9 +23,7 @@ class ELRIVIOInternals : MonoBehaviour
     public string updateStateUrl = string.Empty;
     public string updateStateDetailedUrl = string.Empty;
 
-#pragma warning disable 0414
     public string validateUrl = string.Empty;
-#pragma warning restore 0414
 
     public string creatubblesTokenUrl = string.Empty;
     public string cloudSaveUrl = string.Empty;
@@ -184,9 +182,7 @@ class ELRIVIOInternals : MonoBehaviour
     {
         DebugLog("ELRIVIOInternals TryLoginFromAndroidParameterIntent UNITY_ANDROID && !UNITY_EDITOR");
         AndroidJavaClass jc = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
-#pragma warning disable 168
         AndroidJavaObject jo = jc.GetStatic<AndroidJavaObject>("currentActivity");
-#pragma warning restore 168
         AndroidJavaObject jIntent = jo.Call<AndroidJavaObject>("getIntent");
         bool hasClassIdParam = jIntent.Call<bool>("hasExtra", "ELRIVIO-classid");
         bool hasStudentIdParam = jIntent.Call<bool>("hasExtra", "ELRIVIO-studentid");
