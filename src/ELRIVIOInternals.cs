@@ -139,7 +139,7 @@ class ELRIVIOInternals : MonoBehaviour
                 {
                     DebugLog("ELRIVIOInternals OnApplicationPause no external login");
 
-                    if (TGASDK.ELRIVIO.IsUserLoggedIn())
+                    if (ELRIVIO.IsUserLoggedIn())
                     {
                         DebugLog("ELRIVIOInternals OnApplicationPause user logged in, start update state coroutine");
                         StartUpdateStateCoroutine(savedState, savedDetailedState);
@@ -181,18 +181,18 @@ class ELRIVIOInternals : MonoBehaviour
     bool TryLoginFromAndroidParameterIntent()
     {
         DebugLog("ELRIVIOInternals TryLoginFromAndroidParameterIntent UNITY_ANDROID && !UNITY_EDITOR");
-        AndroidJavaClass jc = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
-        AndroidJavaObject jo = jc.GetStatic<AndroidJavaObject>("currentActivity");
-        AndroidJavaObject jIntent = jo.Call<AndroidJavaObject>("getIntent");
-        bool hasClassIdParam = jIntent.Call<bool>("hasExtra", "ELRIVIO-classid");
-        bool hasStudentIdParam = jIntent.Call<bool>("hasExtra", "ELRIVIO-studentid");
+        AndroidJavaClass unityPlayer = new AndroidJavaClass("com.unity3d.player.UnityPlayer");
+        AndroidJavaObject currentActivity = unityPlayer.GetStatic<AndroidJavaObject>("currentActivity");
+        AndroidJavaObject intent = currentActivity.Call<AndroidJavaObject>("getIntent");
+        bool hasClassIdParam = intent.Call<bool>("hasExtra", "ELRIVIO-classid");
+        bool hasStudentIdParam = intent.Call<bool>("hasExtra", "ELRIVIO-studentid");
 
-        bool hasCommandArg = jIntent.Call<bool>("hasExtra", "ELRIVIO-command");
+        bool hasCommandArg = intent.Call<bool>("hasExtra", "ELRIVIO-command");
         string commandStr = string.Empty;
         if (hasCommandArg == true)
         {
             DebugLog("ELRIVIOInternals TryLoginFromAndroidParameterIntent hasCommand");
-            commandStr = jIntent.Call<string>("getStringExtra", "ELRIVIO-command");
+            commandStr = intent.Call<string>("getStringExtra", "ELRIVIO-command");
             if (commandStr == "logout")
             {
                 ELRIVIO.Logout();
@@ -206,8 +206,8 @@ class ELRIVIOInternals : MonoBehaviour
             {
                 // No command defined, try login or there was a login command
                 DebugLog("ELRIVIOInternals TryLoginFromAndroidParameterIntent login command (or class id & student id with no command)");
-                classId = jIntent.Call<string>("getStringExtra", "ELRIVIO-classid");
-                studentId = jIntent.Call<string>("getStringExtra", "ELRIVIO-studentid");
+                classId = intent.Call<string>("getStringExtra", "ELRIVIO-classid");
+                studentId = intent.Call<string>("getStringExtra", "ELRIVIO-studentid");
                 if (classId != string.Empty 
                     && studentId != string.Empty
                     && classId != null
@@ -371,9 +371,9 @@ class ELRIVIOInternals : MonoBehaviour
         DebugLog("ELRIVIOInternals TryExternalLogin");
 
         isExternalLogin = true;
-        TGASDK.ELRIVIO.RaiseOnExternalLoginParametersReceived();
-        var ELRIVIOAuth = new TGASDK.ELRIVIO.ELRIVIOAuth(this, TGASDK.ELRIVIO.ELRIVIOAuth.AuthUser(classId, studentId));
-        yield return ELRIVIOAuth.coroutine;
+        ELRIVIO.RaiseOnExternalLoginParametersReceived();
+        var elrivioAuth = new ELRIVIO.ELRIVIOAuth(this, ELRIVIO.ELRIVIOAuth.AuthUser(classId, studentId));
+        yield return elrivioAuth.coroutine;
     }
 
     public void ScreenShotToCreatubbles()
@@ -548,9 +548,9 @@ class ELRIVIOInternals : MonoBehaviour
         if (json.TryGetValue("gameSave", out gameSave))
         {
             DebugLog("AuthInfo has gameSave");
-            var saveSaveInfo = (Dictionary<string, object>)gameSave;
+            var gameSaveInfo = (Dictionary<string, object>)gameSave;
             object format;
-            if (saveSaveInfo.TryGetValue("format", out format) && format is string)
+            if (gameSaveInfo.TryGetValue("format", out format) && format is string)
             {
                 // Do not try to parse format like int or etc here, leave it up for game logic
                 cloudSaveFormat = format as string;
@@ -562,7 +562,7 @@ class ELRIVIOInternals : MonoBehaviour
                 cloudSaveFormat = string.Empty;
             }
             object saveData;
-            if (saveSaveInfo.TryGetValue("saveData", out saveData) && saveData is string)
+            if (gameSaveInfo.TryGetValue("saveData", out saveData) && saveData is string)
             {
                 DebugLog("cloudSaveData found");
                 cloudSaveData = System.Convert.FromBase64String(saveData as string);
